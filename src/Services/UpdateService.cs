@@ -1,0 +1,6 @@
+using Velopack;
+using Velopack.Sources;
+
+namespace SukiyakiLauncher.Services;
+
+public sealed record UpdateProgress(string Phase, double Fraction, string Detail);
