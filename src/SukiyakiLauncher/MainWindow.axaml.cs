@@ -18,6 +18,35 @@ namespace SukiyakiLauncher;
 
 public partial class MainWindow : Window
 {
+    private readonly ScrollViewer? _logScroll;
+
+    /// <summary>
+    /// Loads the window, registers the changelog templates its XAML uses, and joins it to a
+    /// new <see cref="MainViewModel"/>.
+    /// </summary>
+    public MainWindow()
+    {
+        // The XAML refers to these by name and the release template finds "NoteItem" when it
+        // builds a release, so they are in place before the XAML loads. The factories only
+        // look up the brushes when a template is used.
+        Resources["NoteItem"] = CreateNoteItemTemplate();
+        Resources["ReleaseTemplate"] = CreateReleaseTemplate();
+        Resources["NotesPanel"] = CreateNotesPanelTemplate();
+        InitializeComponent();
+        _logScroll = this.FindControl<ScrollViewer>("LogScroll");
+
+        var vm = new MainViewModel
+        {
+            PickInstallFolderAsync = PickFolderAsync,
+            PickImageFilesAsync = PickImageFilesAsync,
+            CopyToClipboardAsync = text => Clipboard?.SetTextAsync(text) ?? Task.CompletedTask,
+        };
+        vm.LogAppended += ScrollLogToEnd;
+        DataContext = vm;
+
+        Opened += async (_, _) => await vm.InitializeAsync();
+    }
+
     private void InitializeComponent()
     {
         AvaloniaXamlLoader.Load(this);
@@ -36,7 +65,7 @@ public partial class MainWindow : Window
                 Foreground = this.FindResource("FgBody") as IBrush
             };
             Grid.SetColumn(text, 1);
-            text.Bind(Views.InlineMarkdown.TextProperty, new Binding());
+            text.Bind(InlineMarkdown.TextProperty, new Binding());
 
             return new Grid
             {
@@ -71,7 +100,7 @@ public partial class MainWindow : Window
                 LineHeight = 21,
                 Foreground = this.FindResource("FgBody") as IBrush
             };
-            summary.Bind(Views.InlineMarkdown.TextProperty, new Binding("Summary"));
+            summary.Bind(InlineMarkdown.TextProperty, new Binding("Summary"));
             summary.Bind(Visual.IsVisibleProperty, new Binding("HasSummary"));
 
             return new StackPanel
@@ -116,4 +145,34 @@ public partial class MainWindow : Window
     {
         return new FuncTemplate<Panel?>(() => new StackPanel { Spacing = 5 });
     }
+
+    // Opens the folder picker at the given folder (or its nearest existing parent); "" when cancelled.
+    private async Task<string> PickFolderAsync(string start)
+    {
+        var options = new FolderPickerOpenOptions { Title = "Choose the install folder" };
+        var dir = string.IsNullOrWhiteSpace(start) ? null : start;
+        while (dir != null && !Directory.Exists(dir))
+            dir = System.IO.Path.GetDirectoryName(dir);
+        if (dir != null)
+            options.SuggestedStartLocation = await StorageProvider.TryGetFolderFromPathAsync(dir);
+
+        var picked = await StorageProvider.OpenFolderPickerAsync(options);
+        return picked.Count > 0 ? picked[0].TryGetLocalPath() ?? "" : "";
+    }
+
+    // Lets the user pick up to max images; returns their local paths.
+    private async Task<IReadOnlyList<string>> PickImageFilesAsync(int max)
+    {
+        var picked = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            Title = "Choose screenshots",
+            AllowMultiple = max > 1,
+            FileTypeFilter = [FilePickerFileTypes.ImageAll],
+        });
+        return picked.Select(f => f.TryGetLocalPath()).OfType<string>().Take(max).ToList();
+    }
+
+    // After layout, so the new lines are measured and the end is the real end.
+    private void ScrollLogToEnd() =>
+        Dispatcher.UIThread.Post(() => _logScroll?.ScrollToEnd(), DispatcherPriority.Background);
 }
