@@ -109,12 +109,17 @@ public class JobTests
     public async Task Start_lists_every_game_and_remembers_the_one_picked()
     {
         Site.Home();
-        var vm = await Started();
+        var window = new MainWindow();
+        window.Show();
+        var vm = (MainViewModel)window.DataContext!;
+        await Until(() => vm.StatusText.StartsWith("Not installed"));
         Assert.Equal(GameRegistry.All, vm.GameCards.Select(c => c.Game));
         vm.SelectGameCommand.Execute(Tidepool);
         Assert.Equal("Tidepool", vm.HeaderTitle);
         await Until(() => !vm.IsBusy);
-        Assert.Same(Tidepool, new MainViewModel().SelectedGame);
+        var again = new MainViewModel();
+        Assert.Same(Tidepool, again.SelectedGame);
+        Assert.True(again.LogsViewActive);
     }
 
     [AvaloniaFact]

@@ -18,23 +18,26 @@ public class InlineMarkdown : AvaloniaObject
     public static readonly AttachedProperty<string?> TextProperty =
         AvaloniaProperty.RegisterAttached<InlineMarkdown, SelectableTextBlock, string?>("Text");
 
-    // The link ranges of the current text, in the host's character positions.
-    private static readonly AttachedProperty<IReadOnlyList<Link>?> LinksProperty =
-        AvaloniaProperty.RegisterAttached<InlineMarkdown, SelectableTextBlock, IReadOnlyList<Link>?>("Links");
+    // The links of the current text, as ranges of the host's characters.
+    private static readonly AttachedProperty<List<(int Start, int End, Uri Uri)>?> LinksProperty =
+        AvaloniaProperty.RegisterAttached<InlineMarkdown, SelectableTextBlock, List<(int, int, Uri)>?>("Links");
 
-    private static readonly Regex Token = new(@"\*\*(.+?)\*\*|\[([^\]]+)\]\(([^)\s]+)\)", RegexOptions.Compiled);
+    private static readonly Regex Token = new(@"\*\*(.+?)\*\*|\[([^\]]+)\]\(([^)\s]+)\)");
 
-    private static readonly IBrush FallbackAccent = new SolidColorBrush(Color.Parse("#008FEC"));
-
-    private sealed record Link(int Start, int End, Uri Uri);
+    private static Cursor? _hand;
 
     static InlineMarkdown()
     {
         TextProperty.Changed.AddClassHandler<SelectableTextBlock>((host, e) => Apply(host, e.NewValue as string));
-        // Links are runs, not controls, so the text wraps and selects as one; a click is
-        // mapped to a character through the host's layout. Selecting handles the press, hence handledEventsToo.
+        // Links are runs, so they wrap and select with the text; a click finds its link through
+        // the host's layout. Selection handles the press, hence handledEventsToo.
         InputElement.PointerReleasedEvent.AddClassHandler<SelectableTextBlock>(OnReleased, handledEventsToo: true);
-        InputElement.PointerMovedEvent.AddClassHandler<SelectableTextBlock>(OnMoved, handledEventsToo: true);
+        InputElement.PointerMovedEvent.AddClassHandler<SelectableTextBlock>((host, e) =>
+        {
+            if (host.GetValue(LinksProperty) is null) return;
+            if (LinkAt(host, e) is null) host.ClearValue(InputElement.CursorProperty);
+            else host.Cursor = _hand ??= new Cursor(StandardCursorType.Hand);
+        }, handledEventsToo: true);
     }
 
     public static string? GetText(SelectableTextBlock host) => host.GetValue(TextProperty);
@@ -43,74 +46,60 @@ public class InlineMarkdown : AvaloniaObject
 
     private static void Apply(SelectableTextBlock host, string? text)
     {
+        text ??= "";
         var inlines = new InlineCollection();
-        var links = new List<Link>();
+        var links = new List<(int, int, Uri)>();
         var length = 0;
-        void Plain(string s)
+        void Add(string s, Action<Run>? style = null)
         {
-            if (s.Length == 0) return;
-            inlines.Add(new Run(s));
+            var run = new Run(s);
+            style?.Invoke(run);
+            inlines.Add(run);
             length += s.Length;
         }
 
         var at = 0;
-        foreach (Match m in Token.Matches(text ?? ""))
+        foreach (Match m in Token.Matches(text))
         {
-            Plain(text![at..m.Index]);
+            if (m.Index > at) Add(text[at..m.Index]);
             at = m.Index + m.Length;
+            var label = m.Groups[2].Value;
             if (m.Groups[1].Success)
-            {
-                inlines.Add(new Run(m.Groups[1].Value) { FontWeight = FontWeight.Bold });
-                length += m.Groups[1].Length;
-            }
+                Add(m.Groups[1].Value, r => r.FontWeight = FontWeight.Bold);
             else if (Uri.TryCreate(m.Groups[3].Value, UriKind.Absolute, out var uri)
                      && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
             {
-                var label = m.Groups[2].Value;
-                inlines.Add(new Run(label)
+                links.Add((length, length + label.Length, uri));
+                Add(label, r =>
                 {
-                    Foreground = Application.Current?.FindResource("Accent") as IBrush ?? FallbackAccent,
-                    TextDecorations = TextDecorations.Underline,
+                    r.Foreground = Application.Current?.FindResource("Accent") as IBrush ?? Brushes.DeepSkyBlue;
+                    r.TextDecorations = TextDecorations.Underline;
                 });
-                links.Add(new Link(length, length + label.Length, uri));
-                length += label.Length;
             }
             else
-            {
-                // Only web links open; any other target shows as its plain label.
-                Plain(m.Groups[2].Value);
-            }
+                Add(label); // only web links open; any other target shows as its plain label
         }
-        Plain(text is null ? "" : text[at..]);
+        if (at < text.Length) Add(text[at..]);
 
         host.Inlines = inlines;
         host.SetValue(LinksProperty, links.Count > 0 ? links : null);
     }
 
-    private static Link? LinkAt(SelectableTextBlock host, PointerEventArgs e)
+    private static Uri? LinkAt(SelectableTextBlock host, PointerEventArgs e)
     {
-        if (host.GetValue(LinksProperty) is not { } links) return null;
         var p = e.GetPosition(host);
         var hit = host.TextLayout.HitTestPoint(new Point(p.X - host.Padding.Left, p.Y - host.Padding.Top));
-        if (!hit.IsInside) return null;
-        var index = hit.CharacterHit.FirstCharacterIndex;
-        return links.FirstOrDefault(l => index >= l.Start && index < l.End);
+        var i = hit.CharacterHit.FirstCharacterIndex;
+        return hit.IsInside && host.GetValue(LinksProperty) is { } links
+            ? links.FirstOrDefault(l => i >= l.Start && i < l.End).Uri
+            : null;
     }
 
     private static void OnReleased(SelectableTextBlock host, PointerReleasedEventArgs e)
     {
         // A drag that selected text is not a click.
         if (e.InitialPressMouseButton != MouseButton.Left || host.SelectionStart != host.SelectionEnd) return;
-        if (LinkAt(host, e) is not { } link) return;
-        _ = TopLevel.GetTopLevel(host)?.Launcher.LaunchUriAsync(link.Uri);
-    }
-
-    private static void OnMoved(SelectableTextBlock host, PointerEventArgs e)
-    {
-        if (host.GetValue(LinksProperty) is null) return;
-        if (LinkAt(host, e) is not null)
-            host.Cursor = new Cursor(StandardCursorType.Hand);
-        else
-            host.ClearValue(InputElement.CursorProperty);
+        if (LinkAt(host, e) is { } uri)
+            _ = TopLevel.GetTopLevel(host)?.Launcher.LaunchUriAsync(uri);
     }
 }

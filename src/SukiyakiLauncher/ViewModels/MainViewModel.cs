@@ -224,6 +224,7 @@ public partial class MainViewModel : ViewModelBase
     private string _confirmInstallPath = "";
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CardsEnabled))]
     private bool _settingsVisible;
 
     [ObservableProperty]
@@ -268,6 +269,7 @@ public partial class MainViewModel : ViewModelBase
         _uploader = new LogUploader(http, _config.LogUploadUrl);
 
         _selectedGame = GameRegistry.Get(_config.SelectedGameIdOrDefault);
+        if (!_selectedGame.HasChangelog) _logsViewActive = true;
         PopulateChannels();
         _selectedChannel = _config.ChannelFor(_selectedGame);
         UpdateCards();
