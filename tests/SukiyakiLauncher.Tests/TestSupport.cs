@@ -28,7 +28,7 @@ public static class TestHome
         return dir;
     }
 
-    public static string Run(string file, params string[] args)
+    public static void Run(string file, params string[] args)
     {
         var psi = new ProcessStartInfo(file) { RedirectStandardError = true, RedirectStandardOutput = true };
         foreach (var a in args) psi.ArgumentList.Add(a);
@@ -36,7 +36,6 @@ public static class TestHome
         var output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
         p.WaitForExit();
         Assert.True(p.ExitCode == 0, $"{file} failed: {output}");
-        return output;
     }
 }
 

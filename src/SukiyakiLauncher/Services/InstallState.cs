@@ -18,7 +18,7 @@ public sealed class InstallState
 
     public string Version => Manifest.Latest;
 
-    public static string PathFor(GameDefinition game, string channel) =>
+    private static string PathFor(GameDefinition game, string channel) =>
         Path.Combine(LauncherPaths.InstallDir(game.Id, channel), FileName);
 
     /// <summary>The recorded install, or null when nothing (readable) is installed.</summary>
