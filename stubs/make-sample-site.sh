@@ -19,6 +19,7 @@ done
 echo "loading data"
 echo "WARNING: shader cache is cold, the first frames may stutter"
 echo "ERROR: could not reach the leaderboard, playing offline"
+echo "ERROR: could not reach the leaderboard, playing offline"
 echo "no audio device, continuing without sound" >&2
 sleep "\$nap"
 exit "\$code"

@@ -116,6 +116,12 @@ public class LauncherRulesTests
         config.SetChannel(shplong, "nightly");   // no longer shipped
         Assert.Equal("release", config.ChannelFor(shplong));
 
+        var machine = LauncherConfig.Load();   // MachineId's own copy stores its fallback id
+        machine.MachineIdFallback = "id";
+        machine.Save();
+        config.Save();
+        Assert.Equal("id", LauncherConfig.Load().MachineIdFallback);
+
         File.WriteAllText(LauncherConfig.FilePath, "{ not json");
         Assert.Equal("shplong", LauncherConfig.Load().SelectedGameIdOrDefault);
     }
@@ -150,12 +156,14 @@ public class LauncherRulesTests
         TestHome.New();
         var logs = Directory.CreateDirectory(LauncherPaths.LogsDir()).FullName;
         for (var i = 10; i < 22; i++) File.WriteAllText(Path.Combine(logs, $"shplong-release-20260101-0000{i}.log"), "");
+        File.WriteAllText(Path.Combine(logs, "shplong-beta-20260102-000000.log"), "");
         File.WriteAllText(Path.Combine(logs, "tidepool-release-20250101-000000.log"), "");
 
         RunLogStore.Rotate("shplong");
 
         Assert.Equal(10, Directory.GetFiles(logs, "shplong-*").Length);
-        Assert.EndsWith("shplong-release-20260101-000021.log", RunLogStore.LatestRunLog("shplong"));
+        Assert.EndsWith("shplong-beta-20260102-000000.log", RunLogStore.LatestRunLog("shplong"));
+        Assert.False(File.Exists(Path.Combine(logs, "shplong-release-20260101-000012.log")));
         Assert.EndsWith("tidepool-release-20250101-000000.log", RunLogStore.LatestRunLog("tidepool"));
     }
 

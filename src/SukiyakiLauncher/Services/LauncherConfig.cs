@@ -60,6 +60,8 @@ public sealed class LauncherConfig
     public void Save()
     {
         Directory.CreateDirectory(LauncherPaths.DataRoot);
+        // MachineId keeps its fallback through a config of its own; an older copy must not drop it.
+        MachineIdFallback ??= Load().MachineIdFallback;
         // Write beside and swap, so a crash mid-write never leaves a torn config.
         var tmp = FilePath + ".tmp";
         File.WriteAllText(tmp, JsonSerializer.Serialize(this, JsonOptions));

@@ -18,11 +18,13 @@ public static class RunLogStore
 
     private const string Suffix = ".log";
 
+    private const string StampFormat = "yyyyMMdd-HHmmss";
+
     /// <summary>A fresh timestamped path for this run's log file. The caller owns only the
     /// path — the file is opened (and created) by whoever writes to it.</summary>
     public static string NewRunLogPath(string gameId, string channel)
     {
-        var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
+        var stamp = DateTime.Now.ToString(StampFormat);
         return Path.Combine(LauncherPaths.LogsDir(), $"{Prefix(gameId)}{Sanitize(channel)}-{stamp}{Suffix}");
     }
 
@@ -32,7 +34,7 @@ public static class RunLogStore
     {
         try
         {
-            return RunLogs(gameId).OrderByDescending(p => p, StringComparer.Ordinal).FirstOrDefault();
+            return RunLogs(gameId).OrderByDescending(Stamp, StringComparer.Ordinal).FirstOrDefault();
         }
         catch
         {
@@ -46,7 +48,7 @@ public static class RunLogStore
     {
         try
         {
-            foreach (var old in RunLogs(gameId).OrderByDescending(p => p, StringComparer.Ordinal).Skip(KeepRuns).ToList())
+            foreach (var old in RunLogs(gameId).OrderByDescending(Stamp, StringComparer.Ordinal).Skip(KeepRuns).ToList())
             {
                 try { File.Delete(old); } catch { /* still open / locked — try next time */ }
             }
@@ -66,6 +68,9 @@ public static class RunLogStore
         if (!Directory.Exists(dir)) return Enumerable.Empty<string>();
         return Directory.EnumerateFiles(dir, Prefix(gameId) + "*" + Suffix);
     }
+
+    // Runs sort by their stamp, whichever channel comes before it in the name.
+    private static string Stamp(string path) => path[^(StampFormat.Length + Suffix.Length)..];
 
     // Defensive for a game id *or* a channel: only letters/digits/-/_ survive.
     private static string Sanitize(string? token)

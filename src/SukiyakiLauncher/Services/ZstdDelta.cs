@@ -48,6 +48,8 @@ public sealed class ZstdDelta
         }
 
         using (proc)
+        // A cancelled update must not leave zstd writing in the background.
+        using (ct.Register(() => proc.Kill()))
         {
             var stderr = await proc.StandardError.ReadToEndAsync(ct).ConfigureAwait(false);
             await proc.WaitForExitAsync(ct).ConfigureAwait(false);

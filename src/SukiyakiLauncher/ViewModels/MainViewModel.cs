@@ -886,6 +886,7 @@ public partial class MainViewModel : ViewModelBase
             var errors = text.Split('\n')
                 .Select(l => l.TrimEnd('\r'))
                 .Where(l => LogClassifier.Classify(l, false, game) == LogSeverity.Error)
+                .Distinct()
                 .ToList();
             if (errors.Count == 0) return empty;
             if (errors.Count > 30) errors = errors.Skip(errors.Count - 30).ToList();
