@@ -1,6 +1,3 @@
-using Velopack;
-using Velopack.Sources;
-
 namespace SukiyakiLauncher.Services;
 
 public sealed record UpdateProgress(string Phase, double Fraction, string Detail);
