@@ -201,6 +201,11 @@ public class LogShippingTests
         using var reader = new StreamReader(zip.GetEntry("run/run.log")!.Open());
         Assert.Equal("loading ~/save.dat for <user>\n", reader.ReadToEnd());
         Assert.Contains("\"kind\": \"logs\"", new StreamReader(zip.GetEntry("meta.json")!.Open()).ReadToEnd());
+
+        // A screenshot gone before the bundle is built leaves no half-written zip behind.
+        var before = Directory.GetFiles(Path.GetTempPath(), "sukiyaki-logs-*.zip");
+        Assert.Throws<FileNotFoundException>(() => LogBundle.Build(meta, [Path.Combine(home, "gone.png")], runLog));
+        Assert.Equal(before, Directory.GetFiles(Path.GetTempPath(), "sukiyaki-logs-*.zip"));
     }
 
     private static async Task<(Exception? error, int attempts)> Upload(params HttpResponseMessage[] answers)

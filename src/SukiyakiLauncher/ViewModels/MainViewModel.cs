@@ -432,8 +432,8 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand]
     private async Task ApplyLauncherUpdateAsync()
     {
-        LauncherUpdateVisible = false;
         if (_pendingLauncherUpdate is null || IsBusy) return;
+        LauncherUpdateVisible = false;
         IsBusy = true;
         ProgressVisible = true;
         Progress = 0;
